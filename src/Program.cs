@@ -15,7 +15,7 @@ namespace AccountCreator
             // every form.
             Application.EnableVisualStyles();
             Application.SetCompatibleTextRenderingDefault(false);
-            Application.Run(new WizardForm());
+            Application.Run(new Form1());
         }
     }
 }
