@@ -45,11 +45,11 @@ namespace AccountCreator
                 lblDirectory.Text = openFileDialog1.FileName.Substring(0, idx);
 
                 bool valid = true;
-                // The folder is kept only when it starts with a fixed drive root such as "C:\";
+                // The folder is kept only when, with "\" added, it starts with a fixed drive root ("C:\");
                 // the comparison is case-sensitive and uses the drive names captured at load time.
                 for (int i = 0; i < FixDriver.Length; i++)
                 {
-                    if (lblDirectory.Text.IndexOf(FixDriver[i]) == 0)
+                    if ((lblDirectory.Text + "\\").IndexOf(FixDriver[i]) == 0)
                     {
                         valid = false;
                         break;
@@ -161,6 +161,7 @@ namespace AccountCreator
             {
                 MessageBox.Show("Fail to detach database: " + txtEnvironmentName.Text + "\n\r" + ex.Message);
             }
+            conn.Disconnect();
         }
 
         private void btnAttach_Click(object sender, EventArgs e)
@@ -195,7 +196,7 @@ namespace AccountCreator
             {
                 MessageBox.Show("Fail to attach database: " + txtEnvironmentName.Text + "\n\r" + ex.Message);
             }
-
+            conn.Disconnect();
 
 
         }
@@ -390,9 +391,9 @@ namespace AccountCreator
 
                     // These server options are switched on for every non-2000 server; each call
                     // swallows its own errors.
-                    ExecuteCommand(conn, "sp_configure 'show advanced options', 1\n\rRECONFIGURE", CommandType.Text);
-                    ExecuteCommand(conn, "sp_configure 'Ole Automation Procedures', 1\n\rRECONFIGURE", CommandType.Text);
-                    ExecuteCommand(conn, "sp_configure 'remote access', 1\n\rRECONFIGURE", CommandType.Text);
+                    ExecuteCommand(conn, "sp_configure 'show advanced options', 1\n\rRECONFIGURE", CommandType.Text, true);
+                    ExecuteCommand(conn, "sp_configure 'Ole Automation Procedures', 1\n\rRECONFIGURE", CommandType.Text, true);
+                    ExecuteCommand(conn, "sp_configure 'remote access', 1\n\rRECONFIGURE", CommandType.Text, true);
                     
 
                 }
@@ -407,6 +408,7 @@ namespace AccountCreator
             }
 
             cmd = null;
+            conn.Close();
             return _version;
         }
 
@@ -425,14 +427,15 @@ namespace AccountCreator
                 ExecuteCommand(conn, @"if not exists (select * from dbo.sysxlogins where [name] = N'LORLANIXMain') exec sp_addlogin N'LORLANIXMain', N'<MAIN_LOGIN_PASSWORD>', N'master' ", CommandType.Text);
                 ExecuteCommand(conn, @"IF not EXISTS (SELECT * FROM dbo.sysxlogins WHERE name = N'WinRecs') exec sp_addlogin N'Winrecs', N'<WINRECS_LOGIN_PASSWORD>', N'master'", CommandType.Text);
                 ExecuteCommand(conn, @"IF not EXISTS (SELECT * FROM dbo.sysxlogins WHERE name = N'LORLANIXHL7') exec sp_addlogin N'LORLANIXHL7', N'<HL7_LOGIN_PASSWORD>', N'master'", CommandType.Text);
-                ExecuteCommand(conn, @"EXEC sys.sp_addsrvrolemember @loginame = N'LORLANIXMain', @rolename = N'sysadmin'", CommandType.Text);
-                ExecuteCommand(conn, @"EXEC sys.sp_addsrvrolemember @loginame = N'LORLANIXHL7', @rolename = N'sysadmin'", CommandType.Text);
+                ExecuteCommand(conn, @"EXEC sp_addsrvrolemember @loginame = N'LORLANIXMain', @rolename = N'sysadmin'", CommandType.Text);
+                ExecuteCommand(conn, @"EXEC sp_addsrvrolemember @loginame = N'LORLANIXHL7', @rolename = N'sysadmin'", CommandType.Text);
 
             }
             catch (Exception ex)
             {
                 MessageBox.Show("Fail Create User for WinRecs\n\ref" + ex.Message);
             }
+            conn.Close();
         }
 
         private void CreateUsers_2005()
@@ -456,6 +459,7 @@ namespace AccountCreator
             {
                 MessageBox.Show("Fail Create User for WinRecs\n\ref" + ex.Message);
             }
+            conn.Close();
         }
         #region ---  2005
         /// <summary>
@@ -476,8 +480,8 @@ namespace AccountCreator
                 // Revoking first lets the grant recreate the users mapped to the current logins,
                 // for example after attaching files from another server; a revoke for a missing
                 // user just fails silently.
-                ExecuteCommand(conn, "exec sp_revokedbaccess N'LORLANIXMain'", CommandType.Text);
-                ExecuteCommand(conn, "exec sp_revokedbaccess N'WinRecs'", CommandType.Text);
+                ExecuteCommand(conn, "exec sp_revokedbaccess N'LORLANIXMain'", CommandType.Text, true);
+                ExecuteCommand(conn, "exec sp_revokedbaccess N'WinRecs'", CommandType.Text, true);
 
                 ExecuteCommand(conn, "exec sp_grantdbaccess N'LORLANIXMain', N'LORLANIXMain'", CommandType.Text);
                 ExecuteCommand(conn, "exec sp_grantdbaccess N'WinRecs', N'WinRecs'", CommandType.Text);
@@ -494,14 +498,17 @@ namespace AccountCreator
                 boolFlag = false;
             }
 
+            // Cleared from the pool as well, so that no session stays in the database.
+            conn.Close();
+            SqlConnection.ClearPool(conn);
             return boolFlag;
         }
 
         /// <summary>
-        /// Errors are discarded, so a failed statement does not stop the steps after it and is not
-        /// reported.
+        /// Errors are discarded when asked, so such a failed statement does not stop the steps after
+        /// it and is not reported; any other error goes to the caller.
         /// </summary>
-        private void ExecuteCommand(SqlConnection conn, string script, CommandType t)
+        private void ExecuteCommand(SqlConnection conn, string script, CommandType t, bool ignoreErrors = false)
         {
             SqlCommand cmd = new SqlCommand();
             cmd.Connection = conn;
@@ -512,7 +519,7 @@ namespace AccountCreator
             {
                 cmd.ExecuteNonQuery();
             }
-            catch (Exception)
+            catch (Exception) when (ignoreErrors)
             {
             }
         }

@@ -48,6 +48,13 @@ namespace Microsoft.SqlServer.Management.Common
             }
             SqlConnection = conn;
         }
+
+        /// <summary>Closes the connection that Connect opened, if there is one.</summary>
+        public void Disconnect()
+        {
+            if (SqlConnection != null)
+                SqlConnection.Close();
+        }
     }
 
     public class ConnectionFailureException : Exception

@@ -1,5 +1,6 @@
 // Part of the stand-in SQL Server (see Program.cs): the logins, databases, users and roles it keeps in memory,
-// and the little T-SQL that this program sends, done on them as SQL Server would.
+// and the little T-SQL that this program sends, done on them as SQL Server would. A database's own procedures
+// are only names, taken from the lines of its data file at attach; calling one does nothing.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -47,6 +48,7 @@ namespace StandInSqlServer
     {
         public string Name;
         public List<string> Files = new List<string>();
+        public readonly HashSet<string> Procedures = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
         public readonly Dictionary<string, DatabaseUser> Users = new Dictionary<string, DatabaseUser>(StringComparer.OrdinalIgnoreCase);
     }
 
@@ -215,8 +217,15 @@ namespace StandInSqlServer
         {
             string bare = name.Substring(name.LastIndexOf('.') + 1);
             Tuple<string[], Action<Session, Dictionary<string, string>>> procedure;
-            if (!procedures.TryGetValue(bare, out procedure))
-                throw new SqlError(2812, "Could not find stored procedure '" + name + "'.");
+            // SQL Server 2000 has no sys schema.
+            if (sql2000 && name.StartsWith("sys.", StringComparison.OrdinalIgnoreCase) || !procedures.TryGetValue(bare, out procedure))
+            {
+                Database db;
+                if (name != bare || !Databases.TryGetValue(session.Database, out db) || !db.Procedures.Contains(name))
+                    throw new SqlError(2812, "Could not find stored procedure '" + name + "'.");
+                Log(session, "procedure '" + name + "' of database '" + db.Name + "' run, doing nothing");
+                return;
+            }
             Dictionary<string, string> values = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
             for (int i = 0; i < args.Count; i++)
             {
@@ -328,6 +337,7 @@ namespace StandInSqlServer
                 if (!File.Exists(file.Replace('\\', Path.DirectorySeparatorChar)))
                     throw new SqlError(5120, "Unable to open the physical file \"" + file + "\". Operating system error 2: \"2(The system cannot find the file specified.)\".");
             Databases[name] = new Database { Name = name, Files = files };
+                        Databases[name].Procedures.UnionWith(files.Take(1).SelectMany(f => File.ReadAllLines(f.Replace('\\', Path.DirectorySeparatorChar))));
             Log(session, "database '" + name + "' attached from " + string.Join(", ", files));
         }
 

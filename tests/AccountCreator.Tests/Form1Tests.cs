@@ -104,10 +104,11 @@ namespace AccountCreator.Tests
             return texts;
         }
 
+        /// <summary>Writes the files named; a data file names, for the stand-in, the environment's own procedures.</summary>
         string DataFiles(params string[] names)
         {
             foreach (string name in names)
-                File.WriteAllText(Path.Combine(folder, name), "");
+                File.WriteAllText(Path.Combine(folder, name), "M_SecurityLorlanix\nM_SetViewPermission\n");
             return Path.Combine(folder, "LORLANIX_Data.MDF");
         }
 
@@ -194,9 +195,11 @@ namespace AccountCreator.Tests
             SqlEngine engine = StartServer();
             engine.Databases["Env"] = new Database { Name = "Env" };
 
+            Assert.StartsWith("Fail to set up WinRecs login User permission\n\refCould not find stored procedure 'M_SecurityLorlanix'.", Assert.Single(Click(SignIn("Env"), "btnUser")));
+            engine.Databases["Env"].Procedures.UnionWith(new[] { "M_SecurityLorlanix", "M_SetViewPermission" });
             Assert.Equal(new[] { "Finish Setup User" }, Click(SignIn("Env"), "btnUser"));
             Dictionary<string, DatabaseUser> users = engine.Databases["Env"].Users;
-            Assert.Equal(new[] { "LORLANIXMain", "WinRecs" }, users.Keys);
+            Assert.Equal(new[] { "LORLANIXMain", "WinRecs" }, users.Keys.OrderBy(k => k));
             Assert.Equal(new[] { "db_owner" }, users["LORLANIXMain"].Roles);
             Assert.Equal(new[] { "db_datareader" }, users["WinRecs"].Roles);
 
