@@ -337,7 +337,7 @@ namespace StandInSqlServer
                 if (!File.Exists(file.Replace('\\', Path.DirectorySeparatorChar)))
                     throw new SqlError(5120, "Unable to open the physical file \"" + file + "\". Operating system error 2: \"2(The system cannot find the file specified.)\".");
             Databases[name] = new Database { Name = name, Files = files };
-                        Databases[name].Procedures.UnionWith(files.Take(1).SelectMany(f => File.ReadAllLines(f.Replace('\\', Path.DirectorySeparatorChar))));
+            Databases[name].Procedures.UnionWith(files.Take(1).SelectMany(f => File.ReadAllLines(f.Replace('\\', Path.DirectorySeparatorChar))));
             Log(session, "database '" + name + "' attached from " + string.Join(", ", files));
         }
 
