@@ -88,13 +88,13 @@ namespace AccountCreator
             DriveInfo[] AllDrives = DriveInfo.GetDrives();
             foreach (DriveInfo d in AllDrives)
             {
-                if (d.DriveType.ToString() == "Fixed")
+                if (d.DriveType == DriveType.Fixed)
                     cnt++;
             }
             FixDriver = new string[cnt];
             foreach (DriveInfo d in AllDrives)
             {
-                if (d.DriveType.ToString() == "Fixed")
+                if (d.DriveType == DriveType.Fixed)
                 {
                     FixDriver[crntCnt] = d.Name;
                     crntCnt++;
@@ -300,7 +300,7 @@ namespace AccountCreator
 
                 ExceptionMessageBox emsg = new ExceptionMessageBox(ex);
 
-                DialogResult x = emsg.Show(this);
+                emsg.Show(this);
             }
 
             return conn;
@@ -386,7 +386,6 @@ namespace AccountCreator
                 // and gets catalog views and CREATE LOGIN syntax.
                 if (v.IndexOf("MicrosoftSQLServer2000") != 0)
                 {
-                    cmd = null;
                     _version = 2005;
 
                     // These server options are switched on for every non-2000 server; each call
@@ -404,7 +403,6 @@ namespace AccountCreator
             {
                 MessageBox.Show("Fail Create User for WinRecs\n\ref" + ex.Message);
                 _version = -1;
-                cmd = null;
             }
 
             cmd = null;
